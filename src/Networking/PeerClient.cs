@@ -1,6 +1,8 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using LiteNetLib;
+using LiteNetLib.Utils;
 
 namespace App.Networking
 {
@@ -8,7 +10,7 @@ namespace App.Networking
     /// Process-wide singleton around the peer server. It answers discovery requests, raises events
     /// for peers and text messages, and sends text to connected peers.
     /// </summary>
-    public class PeerClient : PeerNetworking.NetworkEventListener
+    public class PeerClient : INetEventListener
     {
         const uint PROTOCOL_VERSION = 0x4C495751;
         public enum Command : ushort
@@ -33,38 +35,40 @@ namespace App.Networking
         /// One writer is reused for every outgoing message and reset before each write, so sends
         /// from different threads must not interleave.
         /// </summary>
-        private PeerNetworking.DataWriter _data = new PeerNetworking.DataWriter();
-        private PeerNetworking.NetworkServer _nethost;
-        public PeerNetworking.NetworkServer Server
+        private NetDataWriter _data = new NetDataWriter();
+        private NetManager _nethost;
+        public NetManager Server
         {
             get { return _nethost; }
             private set { _nethost = value; }
         }
         string _appName;
+        int _maxConnections;
         public string AppName
         {
             get { return _appName; }
             private set { _appName = value; }
         }
-        public event EventHandler<PeerNetworking.PeerEventArgs> PeerConnected;
-        public event EventHandler<PeerNetworking.PeerEventArgs> PeerDisconnected;
+        public event EventHandler<NetPeer> PeerConnected;
+        public event EventHandler<NetPeer> PeerDisconnected;
         public event EventHandler<String> TextReceived;
         /// <summary>
         /// Only the first call takes effect. Later calls are ignored, even with a different name or
-        /// port. Throws if z7e1e returns false for the port.
+        /// port. Throws if Start returns false for the port.
         /// </summary>
         public void Start(string appName, int maxConnections,int port=9050)
         {
             if (_appName == null)
             {
                 _appName = appName;
-                _nethost = new PeerNetworking.NetworkServer(this, maxConnections, appName);
-                _nethost.fl = true;
-                if (!_nethost.z7e1e(port))
+                _maxConnections = maxConnections;
+                _nethost = new NetManager(this);
+                _nethost.BroadcastReceiveEnabled = _nethost.UnconnectedMessagesEnabled = true;
+                if (!_nethost.Start(port))
                 {
                     throw new Exception("Server start failed");
                 }
-                // Elapsed fires on thread-pool threads every 10 ms and calls z7ba4 there, not on
+                // Elapsed fires on thread-pool threads every 10 ms and calls PollEvents there, not on
                 // the UI thread.
                 System.Timers.Timer timer = new System.Timers.Timer();
                 timer.Interval = 10;
@@ -76,7 +80,7 @@ namespace App.Networking
 
         private void _timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            _nethost.z7ba4();
+            _nethost.PollEvents();
         }
 
         /// <summary>
@@ -85,91 +89,109 @@ namespace App.Networking
         /// <param name="remoteEndPoint"></param>
         /// <param name="reader"></param>
         /// <param name="messageType"></param>
-        public void OnNetworkReceiveUnconnected(PeerNetworking.EndPoint remoteEndPoint, PeerNetworking.DataReader reader, PeerNetworking.UnconnectedMessageType messageType)
+        public void OnNetworkReceiveUnconnected(IPEndPoint remoteEndPoint, NetPacketReader reader, UnconnectedMessageType messageType)
         {
-            // Discovery requests carry an app name read with z56d7(100). A reply goes out only
+            // Discovery requests carry an app name read with GetString(100). A reply goes out only
             // when that name equals ours or "melnerio", and the reply carries our own app name.
-            string appName = reader.z56d7(100);
+            string appName = reader.GetString(100);
             System.Console.WriteLine("[Server] ReceiveUnconnected {0}. From: {1}. AppName: {2}", messageType, remoteEndPoint, appName);
             if(appName == _appName || appName == "melnerio")
             {
                 System.Console.WriteLine("[Server] SendDiscoveryResponse");
-                _data.z6422();
-                _data.z5f0a(_appName);
-                _nethost.z91ab(_data, remoteEndPoint);
+                _data.Reset();
+                _data.Put(_appName);
+                _nethost.SendUnconnectedMessage(_data, remoteEndPoint);
             }
         }
 
-        public void OnPeerConnected(PeerNetworking.PeerEventArgs peer)
+        /// <summary>
+        /// Accepts a peer whose key is our app name while fewer than maxConnections are connected.
+        /// </summary>
+        public void OnConnectionRequest(ConnectionRequest request)
         {
-            System.Console.WriteLine("[Server] Peer connected: " + peer.z53d1?.ToString());
+            if (_nethost.ConnectedPeersCount < _maxConnections)
+            {
+                request.AcceptIfKey(_appName);
+            }
+            else
+            {
+                request.Reject();
+            }
+        }
+
+        public void OnPeerConnected(NetPeer peer)
+        {
+            System.Console.WriteLine("[Server] Peer connected: " + peer?.ToString());
             if (PeerConnected != null)
             {
                 PeerConnected(this, peer);
             }
-            foreach (PeerNetworking.PeerEventArgs p in _nethost.z6512())
+            foreach (NetPeer p in _nethost)
             {
-                System.Console.WriteLine("ConnectedPeersList: id={0}, ep={1}", p.z5363, p.z53d1);
+                System.Console.WriteLine("ConnectedPeersList: id={0}, ep={1}", p.Id, p);
             }
         }
 
-        public void OnNetworkLatencyUpdate(PeerNetworking.PeerEventArgs peer, int latency)
+        public void OnNetworkLatencyUpdate(NetPeer peer, int latency)
         {
             System.Console.Write(".");
         }
 
-        public void OnPeerDisconnected(PeerNetworking.PeerEventArgs disconnectedPeer, PeerNetworking.DisconnectReason disconnectInfo)
+        public void OnPeerDisconnected(NetPeer disconnectedPeer, DisconnectInfo disconnectInfo)
         {
-            System.Console.WriteLine("[Server] Peer disconnected: " + disconnectedPeer.z53d1?.ToString() + ", reason: " + disconnectInfo.ch.ToString());
+            System.Console.WriteLine("[Server] Peer disconnected: " + disconnectedPeer?.ToString() + ", reason: " + disconnectInfo.Reason.ToString());
             if (PeerDisconnected!= null)
             {
                 PeerDisconnected(this, disconnectedPeer);
             }
-            foreach (PeerNetworking.PeerEventArgs p in _nethost.z6512())
+            foreach (NetPeer p in _nethost)
             {
-                System.Console.WriteLine("ConnectedPeersList: id={0}, ep={1}", p.z5363, p.z53d1);
+                System.Console.WriteLine("ConnectedPeersList: id={0}, ep={1}", p.Id, p);
             }
         }
 
-        public void OnNetworkError(PeerNetworking.EndPoint endPoint, int socketErrorCode)
+        public void OnNetworkError(IPEndPoint endPoint, SocketError socketErrorCode)
         {
             System.Console.WriteLine("[Server] error: " + socketErrorCode);
-            foreach (PeerNetworking.PeerEventArgs p in _nethost.z6512())
+            foreach (NetPeer p in _nethost)
             {
-                System.Console.WriteLine("ConnectedPeersList: id={0}, ep={1}", p.z5363, p.z53d1);
+                System.Console.WriteLine("ConnectedPeersList: id={0}, ep={1}", p.Id, p);
             }
         }
-        public void OnNetworkReceive(PeerNetworking.PeerEventArgs peer, PeerNetworking.DataReader reader)
+        public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channelNumber, DeliveryMethod deliveryMethod)
         {
             // Every message must start with PROTOCOL_VERSION. Anything else is dropped silently.
-            if (PROTOCOL_VERSION != reader.z8621())
+            if (PROTOCOL_VERSION != reader.GetUInt())
             {
                 return;
             }
-            reader.z934d();
             // Only TEXT is handled, and IMAGE or unknown commands are ignored. The text is read
             // only when TextReceived has a subscriber.
-            if (reader.z56af() == (ushort)Command.TEXT)
+            if (reader.GetUShort() == (ushort)Command.TEXT)
             {
                 if (TextReceived != null)
                 {
-                    string replyText = reader.z56d7();
+                    string replyText = reader.GetString();
                     TextReceived(this, replyText);
                 }
             }
         }
 
+        public void OnMessageDelivered(NetPeer peer, object userData) { }
+        public void OnNtpResponse(NtpPacket packet) { }
+        public void OnPeerAddressChanged(NetPeer peer, IPEndPoint previousAddress) { }
+
         /// <summary>
         /// Writes PROTOCOL_VERSION, then the command as a ushort, then the text, and sends it
-        /// through z66e3. The default delivery method is ReliableOrdered.
+        /// through SendToAll. The default delivery method is ReliableOrdered.
         /// </summary>
-        public void SendText(string text, PeerNetworking.DeliveryMethod deliveryMethod = PeerNetworking.DeliveryMethod.ReliableOrdered)
+        public void SendText(string text, DeliveryMethod deliveryMethod = DeliveryMethod.ReliableOrdered)
         {
-            _data.z6422();
-            _data.z5f0a(PROTOCOL_VERSION);
-            _data.z5f0a((ushort)Command.TEXT);
-            _data.z5f0a(text);
-            _nethost.z66e3(_data.z9e3d, deliveryMethod);
+            _data.Reset();
+            _data.Put(PROTOCOL_VERSION);
+            _data.Put((ushort)Command.TEXT);
+            _data.Put(text);
+            _nethost.SendToAll(_data.Data, deliveryMethod);
         }
     }
 }
