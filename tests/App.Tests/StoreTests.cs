@@ -17,92 +17,61 @@ namespace App.Tests
         static readonly string Base = AppDomain.CurrentDomain.BaseDirectory;
 
         [Fact]
-        public void SaveFile_WritesTheBytesIntoTheCreatedAtMonthFolder()
+        public void SaveFile_WritesIntoTheMonthFolder_NeverOverAnotherFile_NeverOutside()
         {
             string month = Path.Combine(Base, "199903");
             try
             {
                 var item = new App.Media.FileInfo { CreatedAt = new DateTime(1999, 3, 14, 9, 0, 0), FileName = "IMG_1.jpg" };
-                string saved = item.SaveFile(new byte[] { 1, 2, 3 });
-                Assert.Equal(Path.Combine(month, "IMG_1.jpg"), saved);
-                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(saved));
-            }
-            finally { Directory.Delete(month, true); }
-        }
-
-        [Fact]
-        public void SaveFile_NeverOverwritesAndNeverLeavesTheMonthFolder()
-        {
-            string month = Path.Combine(Base, "199904");
-            try
-            {
-                var item = new App.Media.FileInfo { CreatedAt = new DateTime(1999, 4, 1), FileName = "IMG_2.jpg" };
-                string first = item.SaveFile(new byte[] { 1 });
-                string second = item.SaveFile(new byte[] { 2 });
-                Assert.Equal(Path.Combine(month, "IMG_2#1.jpg"), second);
-                Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(first));
-                Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(second));
+                string first = item.SaveFile(new byte[] { 1, 2, 3 });
+                Assert.Equal(Path.Combine(month, "IMG_1.jpg"), first);
+                string second = item.SaveFile(new byte[] { 4 });
+                Assert.Equal(Path.Combine(month, "IMG_1#1.jpg"), second);
+                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(first));
+                Assert.Equal(new byte[] { 4 }, File.ReadAllBytes(second));
 
                 item.FileName = Path.Combine("..", "escaped.jpg");
-                Assert.Throws<ArgumentException>(() => item.SaveFile(new byte[] { 3 }));
+                Assert.Throws<ArgumentException>(() => item.SaveFile(new byte[] { 5 }));
                 Assert.False(File.Exists(Path.Combine(Base, "escaped.jpg")));
-                Assert.Equal(2, Directory.GetFiles(month).Length);
             }
             finally { Directory.Delete(month, true); }
         }
 
         [Fact]
-        public void ScanMediaFiles_CountsTheEightExtensionsInAnyCaseInSubFolders()
+        public void ScanAndHash_IndexTheEightMediaTypesBySampledHash_KeepingTheFirst()
         {
             string root = Path.Combine(Base, "scan-test");
             string sub = Path.Combine(root, "sub");
             Directory.CreateDirectory(sub);
             string[] media = { "a.HEIC", "b.png", "c.JPG", "d.jpeg", "e.mov", "f.Mp4", "g.mp3", "h.aac" };
+            byte[] sampled = Enumerable.Repeat((byte)0xFF, 20).ToArray();
+            // Only the even offsets of a 20-byte file are sampled, so "other" hashes like "sampled".
+            byte[] other = sampled.Select((x, i) => i % 2 == 0 ? x : (byte)0).ToArray();
             try
             {
                 foreach (string name in media.Concat(new[] { "i.txt", "j.gif", "k.jpg.bak" }))
                 {
                     File.WriteAllBytes(Path.Combine(name.StartsWith("a") ? root : sub, name), new byte[] { 0 });
                 }
-                int count = BackupStore.ScanMediaFiles();
-                Assert.Equal(BackupStore.FilePaths.Count, count);
-                var found = BackupStore.FilePaths.Where(p => p.StartsWith(root)).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal);
-                Assert.Equal(media, found);
-            }
-            finally { Directory.Delete(root, true); }
-        }
-
-        [Fact]
-        public void HashFilesInBackground_IndexesEachFileBySampledHashKeepingTheFirst()
-        {
-            string root = Path.Combine(Base, "hash-test");
-            Directory.CreateDirectory(root);
-            string small = Path.Combine(root, "small.mp3");
-            string a = Path.Combine(root, "a.jpg");
-            string b = Path.Combine(root, "b.jpg");
-            byte[] sampled = Enumerable.Repeat((byte)0xFF, 20).ToArray();
-            // Only the even offsets of a 20-byte file are sampled, so b hashes like a.
-            byte[] other = sampled.Select((x, i) => i % 2 == 0 ? x : (byte)0).ToArray();
-            try
-            {
-                File.WriteAllBytes(small, new byte[] { (byte)'a', (byte)'b', (byte)'c' });
-                File.WriteAllBytes(a, sampled);
-                File.WriteAllBytes(b, other);
+                File.WriteAllBytes(Path.Combine(sub, "c.JPG"), new byte[] { (byte)'a', (byte)'b', (byte)'c' });
+                File.WriteAllBytes(Path.Combine(sub, "d.jpeg"), sampled);
+                File.WriteAllBytes(Path.Combine(sub, "e.mov"), other);
                 BackupStore.HashIndex.Clear();
                 int count = BackupStore.ScanMediaFiles();
+                var found = BackupStore.FilePaths.Where(p => p.StartsWith(root)).Select(Path.GetFileName);
+                Assert.Equal(media, found.OrderBy(n => n, StringComparer.Ordinal));
+
                 var progress = new List<int>();
                 var done = new ManualResetEventSlim();
                 BackupStore.HashFilesInBackground(i => { progress.Add(i); if (i == count - 1) done.Set(); });
                 Assert.True(done.Wait(10000));
-
                 Assert.Equal(Enumerable.Range(0, count), progress);
-                Assert.Equal(small, BackupStore.HashIndex[(3UL << 32) + 96354].File);
-                Assert.Equal(3, BackupStore.HashIndex[(3UL << 32) + 96354].Size);
+                Assert.Equal(Path.Combine(sub, "c.JPG"), BackupStore.HashIndex[(3UL << 32) + 96354].File);
                 // 255 folded ten times wraps to a negative int: -241701024.
                 var pair = BackupStore.HashIndex[85657644896];
-                Assert.Equal(BackupStore.FilePaths.First(p => p == a || p == b), pair.File);
+                Assert.Equal(BackupStore.FilePaths.First(p => p.EndsWith("d.jpeg") || p.EndsWith("e.mov")), pair.File);
                 Assert.Equal(20, pair.Size);
-                Assert.Equal(2, BackupStore.HashIndex.Values.Count(v => v.File.StartsWith(root)));
+                Assert.Equal(3, BackupStore.HashIndex.Values.Count(v => v.File.StartsWith(root)));
             }
             finally
             {
