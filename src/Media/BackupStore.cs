@@ -37,7 +37,7 @@ namespace App.Media
             }
             else
             {
-                int moves = (int)(stream.Length / 10);
+                long moves = stream.Length / 10;
                 for (int i = 0; i < 10; ++i)
                 {
                     stream.Seek(moves * i, SeekOrigin.Begin);

@@ -155,6 +155,8 @@ namespace App.Tests
             using (var phone = new TestPhone())
             {
                 Assert.Equal("connected", phone.Connect(AppName));
+                // The PC counts the phone a moment after the phone counts the PC.
+                Assert.True(SpinWait.SpinUntil(() => PeerClient.Instance.Server.ConnectedPeersCount == 1, Wait));
                 PeerClient.Instance.SendText("hello phone");
                 NetDataReader message;
                 Assert.True(phone.Messages.TryTake(out message, Wait));

@@ -56,6 +56,10 @@ namespace App.Tests
                 File.WriteAllBytes(Path.Combine(sub, "c.JPG"), new byte[] { (byte)'a', (byte)'b', (byte)'c' });
                 File.WriteAllBytes(Path.Combine(sub, "d.jpeg"), sampled);
                 File.WriteAllBytes(Path.Combine(sub, "e.mov"), other);
+                using (FileStream big = File.Create(Path.Combine(sub, "f.Mp4")))
+                {
+                    big.SetLength(3L << 30); // sampled past 2 GiB
+                }
                 BackupStore.HashIndex.Clear();
                 int count = BackupStore.ScanMediaFiles();
                 var found = BackupStore.FilePaths.Where(p => p.StartsWith(root)).Select(Path.GetFileName);
@@ -71,7 +75,8 @@ namespace App.Tests
                 var pair = BackupStore.HashIndex[85657644896];
                 Assert.Equal(BackupStore.FilePaths.First(p => p.EndsWith("d.jpeg") || p.EndsWith("e.mov")), pair.File);
                 Assert.Equal(20, pair.Size);
-                Assert.Equal(3, BackupStore.HashIndex.Values.Count(v => v.File.StartsWith(root)));
+                Assert.Equal(3L << 30, BackupStore.HashIndex[3UL << 62].Size);
+                Assert.Equal(4, BackupStore.HashIndex.Values.Count(v => v.File.StartsWith(root)));
             }
             finally
             {
