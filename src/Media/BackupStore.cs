@@ -112,7 +112,7 @@ namespace App.Media
         /// Starts a new thread and returns at once. onProgress runs on that thread with the index
         /// just finished, from 0 to Count-1, so UI updates must be marshalled. FilePaths and
         /// HashIndex have no locking, so neither may change while this runs. When two files share a
-        /// hash, the first one is kept.
+        /// hash, the first one is kept. A file that cannot be read is left out of the index.
         /// </summary>
         public static void HashFilesInBackground(Action<int> onProgress)
         {
@@ -122,11 +122,16 @@ namespace App.Media
                 for (int i = 0; i < FilePaths.Count; ++i)
                 {
                     long size;
-                    ulong hash = hash_partly(FilePaths[i],out size);
-                    if (!HashIndex.ContainsKey(hash))
+                    try
                     {
-                        HashIndex.Add(hash, new HashItem { File = FilePaths[i], Size = size });
+                        ulong hash = hash_partly(FilePaths[i],out size);
+                        if (!HashIndex.ContainsKey(hash))
+                        {
+                            HashIndex.Add(hash, new HashItem { File = FilePaths[i], Size = size });
+                        }
                     }
+                    catch (IOException) { }
+                    catch (UnauthorizedAccessException) { }
                     if(progress!=null)progress(i);
                 }
             }).Start();

@@ -67,8 +67,12 @@ namespace App.Tests
 
                 var progress = new List<int>();
                 var done = new ManualResetEventSlim();
-                BackupStore.HashFilesInBackground(i => { progress.Add(i); if (i == count - 1) done.Set(); });
-                Assert.True(done.Wait(10000));
+                // Another program holds "b.png" locked: hashing goes on past it to the last file.
+                using (File.Open(Path.Combine(sub, "b.png"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                {
+                    BackupStore.HashFilesInBackground(i => { progress.Add(i); if (i == count - 1) done.Set(); });
+                    Assert.True(done.Wait(10000));
+                }
                 Assert.Equal(Enumerable.Range(0, count), progress);
                 Assert.Equal(Path.Combine(sub, "c.JPG"), BackupStore.HashIndex[(3UL << 32) + 96354].File);
                 // 255 folded ten times wraps to a negative int: -241701024.
