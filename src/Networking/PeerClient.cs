@@ -32,8 +32,8 @@ namespace App.Networking
             }
         }
         /// <summary>
-        /// One writer is reused for every outgoing message and reset before each write, so sends
-        /// from different threads must not interleave.
+        /// One writer is reused for every outgoing message and reset before each write, so each
+        /// write and send holds its lock: replies on the polling thread and SendText on others.
         /// </summary>
         private NetDataWriter _data = new NetDataWriter();
         private NetManager _nethost;
@@ -68,10 +68,11 @@ namespace App.Networking
                 {
                     throw new Exception("Server start failed");
                 }
-                // Elapsed fires on thread-pool threads every 10 ms and calls PollEvents there, not on
-                // the UI thread.
+                // Elapsed fires on thread-pool threads 10 ms after the last pass ends and calls
+                // PollEvents there, not on the UI thread, one pass at a time.
                 System.Timers.Timer timer = new System.Timers.Timer();
                 timer.Interval = 10;
+                timer.AutoReset = false;
                 timer.Elapsed += _timer_Elapsed;
                 timer.Start();
                 System.Console.WriteLine("[Server] Started.");
@@ -80,7 +81,14 @@ namespace App.Networking
 
         private void _timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            _nethost.PollEvents();
+            try
+            {
+                _nethost.PollEvents();
+            }
+            finally
+            {
+                ((System.Timers.Timer)sender).Start();
+            }
         }
 
         /// <summary>
@@ -98,9 +106,12 @@ namespace App.Networking
             if(appName == _appName || appName == "melnerio")
             {
                 System.Console.WriteLine("[Server] SendDiscoveryResponse");
-                _data.Reset();
-                _data.Put(_appName);
-                _nethost.SendUnconnectedMessage(_data, remoteEndPoint);
+                lock (_data)
+                {
+                    _data.Reset();
+                    _data.Put(_appName);
+                    _nethost.SendUnconnectedMessage(_data, remoteEndPoint);
+                }
             }
         }
 
@@ -187,11 +198,14 @@ namespace App.Networking
         /// </summary>
         public void SendText(string text, DeliveryMethod deliveryMethod = DeliveryMethod.ReliableOrdered)
         {
-            _data.Reset();
-            _data.Put(PROTOCOL_VERSION);
-            _data.Put((ushort)Command.TEXT);
-            _data.Put(text);
-            _nethost.SendToAll(_data.Data, deliveryMethod);
+            lock (_data)
+            {
+                _data.Reset();
+                _data.Put(PROTOCOL_VERSION);
+                _data.Put((ushort)Command.TEXT);
+                _data.Put(text);
+                _nethost.SendToAll(_data.Data, deliveryMethod);
+            }
         }
     }
 }

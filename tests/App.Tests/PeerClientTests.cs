@@ -127,7 +127,17 @@ namespace App.Tests
         public void TextReceived_IsRaisedForTextWithOurProtocolVersionOnly()
         {
             var texts = new BlockingCollection<string>();
-            EventHandler<string> onText = (sender, text) => texts.Add(text);
+            int busy = 0, mostBusy = 0;
+            // A slow handler: a pass outlasts the 10 ms interval, and passes must not overlap even
+            // with spare pool threads, as on a PC with more cores.
+            ThreadPool.SetMinThreads(8, 8);
+            EventHandler<string> onText = (sender, text) =>
+            {
+                mostBusy = Math.Max(mostBusy, Interlocked.Increment(ref busy));
+                Thread.Sleep(100);
+                Interlocked.Decrement(ref busy);
+                texts.Add(text);
+            };
             PeerClient.Instance.TextReceived += onText;
             try
             {
@@ -140,6 +150,14 @@ namespace App.Tests
                     string text;
                     Assert.True(texts.TryTake(out text, Wait));
                     Assert.Equal("hello PC", text);
+                    phone.Send(Version, PeerClient.Command.TEXT, "one");
+                    Thread.Sleep(40);
+                    phone.Send(Version, PeerClient.Command.TEXT, "two");
+                    Assert.True(texts.TryTake(out text, Wait));
+                    Assert.Equal("one", text);
+                    Assert.True(texts.TryTake(out text, Wait));
+                    Assert.Equal("two", text);
+                    Assert.Equal(1, mostBusy);
                 }
             }
             finally
@@ -162,6 +180,29 @@ namespace App.Tests
                 Assert.Equal(Version, message.GetUInt());
                 Assert.Equal((ushort)PeerClient.Command.TEXT, message.GetUShort());
                 Assert.Equal("hello phone", message.GetString());
+
+                // Discovery replies go out on the polling thread while SendText runs on this one.
+                var server = new IPEndPoint(IPAddress.Loopback, Port);
+                var sent = new ManualResetEventSlim();
+                var asking = new Thread(() =>
+                {
+                    var request = new NetDataWriter();
+                    request.Put(AppName);
+                    while (!sent.IsSet) { phone.Net.SendUnconnectedMessage(request, server); }
+                });
+                asking.Start();
+                for (int i = 0; i < 4000; ++i) { PeerClient.Instance.SendText("text " + i); Thread.SpinWait(2000); }
+                sent.Set();
+                asking.Join();
+                for (int i = 0; i < 4000; ++i)
+                {
+                    Assert.True(phone.Messages.TryTake(out message, Wait));
+                    Assert.Equal(Version, message.GetUInt());
+                    Assert.Equal((ushort)PeerClient.Command.TEXT, message.GetUShort());
+                    Assert.Equal("text " + i, message.GetString());
+                }
+                Assert.NotEmpty(phone.Replies);
+                Assert.All(phone.Replies, reply => Assert.Equal(AppName, reply));
             }
         }
     }
