@@ -21,14 +21,14 @@ namespace App.Networking
         /// <summary>
         /// Created the first time Instance is read.
         /// </summary>
-        static PeerClient _ = null;
+        static PeerClient _instance = null;
         PeerClient() { }
         public static PeerClient Instance {
             get {
-                if (_ == null) {
-                    _ = new PeerClient();
+                if (_instance == null) {
+                    _instance = new PeerClient();
                 }
-                return _;
+                return _instance;
             }
         }
         /// <summary>
