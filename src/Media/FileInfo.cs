@@ -9,7 +9,7 @@ namespace App.Media
     /// </summary>
     public class FileInfo
     {
-        private FileType _nt;
+        private FileType _mediaType;
         private DateTime _create;
         private DateTime _lastModified;
         private string _localIdentifier;
@@ -54,10 +54,8 @@ namespace App.Media
             // IMG_1#1.jpg, then IMG_1#2.jpg.
             if (File.Exists(ret))
             {
-                string dir2;
                 string name;
                 string ext;
-                dir2 = Path.GetDirectoryName(ret);
                 name = Path.GetFileNameWithoutExtension(ret);
                 ext = Path.GetExtension(ret);
                 for(int i=1;i<1000000;++i)
@@ -76,8 +74,8 @@ namespace App.Media
         }
         public FileType MediaType
         {
-            get { return _nt; }
-            set { _nt = value; }
+            get { return _mediaType; }
+            set { _mediaType = value; }
         }
         public int Width
         {
