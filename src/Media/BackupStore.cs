@@ -116,7 +116,6 @@ namespace App.Media
         /// </summary>
         public static void HashFilesInBackground(Action<int> onProgress)
         {
-            Action<int> progress = onProgress;
             new System.Threading.Thread(() =>
             {
                 for (int i = 0; i < FilePaths.Count; ++i)
@@ -132,7 +131,7 @@ namespace App.Media
                     }
                     catch (IOException) { }
                     catch (UnauthorizedAccessException) { }
-                    if(progress!=null)progress(i);
+                    if(onProgress!=null)onProgress(i);
                 }
             }).Start();
 
