@@ -78,7 +78,7 @@ namespace App.Media
                 }
                 return false;
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
                 return false;
             }
@@ -196,7 +196,7 @@ namespace App.Media
                 ret.Location = element(meta, "lc");
                 ret.FileName = element(meta, "f");
                 return ret;
-            }catch(Exception ex){
+            }catch(Exception){
                 return null;
             }
         }
@@ -281,7 +281,7 @@ namespace App.Media
                 ret.FileName= element(meta, "f");
                 return ret;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
